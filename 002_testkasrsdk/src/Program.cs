@@ -1,0 +1,82 @@
+using System;
+using kasrsdk;
+using System.IO;
+
+namespace test_kasrsdk
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            if (args.Length < 3)
+            {
+                Console.WriteLine("test_kasrsdk pcmpath appid appsecret");
+                return;
+            }
+
+            if (!File.Exists(args[0]))
+            {
+                Console.WriteLine("not exist " + args[0]);
+                return;
+            }
+
+            Token token = new Token(args[1], args[2]);
+
+            KAsrSdkLogParam logparam;
+            logparam.callback = null;
+            logparam.enableLog = true;
+            logparam.logPath = null;
+            KAsrSdkInitParam initparam = new KAsrSdkInitParam();
+            int ret = KAsrClient.init(logparam, initparam);
+            Console.WriteLine("init " + ret.ToString());
+
+            var asr = KAsrClient.createAsrInstance();
+            var cb = new MyCallBack();
+            ret = asr.init(cb);
+
+            KAsrAuthParam authParam;
+            authParam.serverAddr = "ws://203.0.113.10:7961";
+            authParam.token = token.getToken();
+
+            ret = asr.start(authParam);
+            Console.WriteLine("start " + ret.ToString());
+
+            // If onStart fires before this Wait, the pulse is lost and this blocks indefinitely.
+            lock (MyCallBack._locker)
+            {
+                System.Threading.Monitor.Wait(MyCallBack._locker);
+            }
+
+            BinaryReader stream = new BinaryReader(File.Open(args[0], FileMode.Open));
+
+            // At 16 kHz, 16-bit mono, 1280 bytes is 640 samples, i.e. 40 ms of audio, matching the
+            // 40 ms sleep to stream in real time.
+            int block = 1280;
+            byte[] data;
+            do
+            {
+                data = stream.ReadBytes(block);
+
+                KAsrAudioFrameData kad;
+                kad.data = data;
+                kad.channelCount = 1;
+                kad.bitWidth = 16;
+                kad.sampleRate = 16000;
+
+                asr.feed(kad);
+                System.Threading.Thread.Sleep(40);
+            }
+            while (data.Length == block);
+
+            asr.stop();
+            // Brief pause before destroying the instance, so stop has a moment to run.
+            System.Threading.Thread.Sleep(10);
+            KAsrClient.destoryAsrInstance(asr);
+
+            KAsrClient.release();
+
+            // Keeps the console open so late callbacks stay visible.
+            Console.ReadLine();
+        }
+    }
+}
