@@ -68,6 +68,10 @@ namespace kasrsdk
         public onLog callback;
     }
 
+    public struct KAsrSdkInitParam
+    {
+    }
+
     public struct KAsrAuthParam
     {
         /// <summary>service address </summary>
