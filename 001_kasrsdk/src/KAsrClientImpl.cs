@@ -53,17 +53,17 @@ namespace kasrsdk
         private void OnClose(object sender, CloseEventArgs e)
         {
             log("OnClose");
-            // A close in STOPED, EXCEPTION or DESTORYING is expected; any other close is reported
-            // as an inner error and the state becomes CLOSED.
-            if (ASR_CLIENT_STATE.ASR_CLIENT_SESSION_STOPED != m_emAsrState && ASR_CLIENT_STATE.ASR_CLIENT_EXCEPTION != m_emAsrState && ASR_CLIENT_STATE.ASR_CLIENT_DESTORYING != m_emAsrState)
+            // A close in STOPED, EXCEPTION or DESTORYING is expected and one in CONNECTING ends
+            // the start below; any other close is reported as an inner error and the state
+            // becomes CLOSED.
+            if (ASR_CLIENT_STATE.ASR_CLIENT_SESSION_STOPED != m_emAsrState && ASR_CLIENT_STATE.ASR_CLIENT_EXCEPTION != m_emAsrState && ASR_CLIENT_STATE.ASR_CLIENT_DESTORYING != m_emAsrState
+                && ASR_CLIENT_STATE.ASR_CLIENT_CONNECTING != m_emAsrState)
             {
                 String strDesc = "disconnect from server! state:" + m_emAsrState.ToString()
                    + " " + e.Reason;
                 m_callback.onError(ASR_SDK_ERROR.ASR_ERROR_INTER_ERROR, strDesc);
                 m_emAsrState = ASR_CLIENT_STATE.ASR_CLIENT_CLOSED;
             }
-            // Because the branch above already sets CLOSED, the CONNECTING check below only
-            // matters when a close arrives in one of the expected states.
             if (m_emAsrState == ASR_CLIENT_STATE.ASR_CLIENT_DESTORYING)
                 m_callback.onRelease(0);
             else
