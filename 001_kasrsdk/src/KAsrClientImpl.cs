@@ -155,8 +155,8 @@ namespace kasrsdk
             TProtoASRStartSessionReq req = new TProtoASRStartSessionReq();
             req.msg_data.token = m_token;
             String json = JsonSerializer.ToJsonString(req);
-            m_ws.Send(json);
             m_emAsrState = ASR_CLIENT_STATE.ASR_CLIENT_CONNECTED;
+            m_ws.Send(json);
         }
         override public int init(KAsrCallBack callback)
         {
@@ -192,7 +192,6 @@ namespace kasrsdk
                 try
                 {
                     m_ws = new KAsrCsharpWebSocket(param.serverAddr);
-                    m_ws.OnOpen += OnOpen;
                     m_ws.OnClose += OnClose;
                     m_ws.OnMessage += OnMessage;
                     m_ws.OnError += OnError;
@@ -201,6 +200,10 @@ namespace kasrsdk
                     m_emAsrState = ASR_CLIENT_STATE.ASR_CLIENT_CONNECTING;
                     m_token = param.token;
                     m_ws.Connect();
+                    // The request goes out only after Connect has returned: a reply that came
+                    // while WebSocketSharp still ran its OnOpen event would make Connect throw.
+                    if (m_ws.ReadyState == WebSocketState.Open)
+                        OnOpen(m_ws, EventArgs.Empty);
                 }
                 catch (System.Exception)
                 {
@@ -234,10 +237,10 @@ namespace kasrsdk
 
             TProtoASRStopSessionReq req = new TProtoASRStopSessionReq();
             String json = JsonSerializer.ToJsonString(req);
-            m_ws.Send(json);
             // The session ends when STOP_SESSION_RES arrives, which calls onStop and closes the
-            // socket.
+            // socket; the state is set first, since that reply can come before Send returns.
             m_emAsrState = ASR_CLIENT_STATE.ASR_CLIENT_SESSION_STOPING;
+            m_ws.Send(json);
             return ASR_ERROR_NONE;
         }
     }
