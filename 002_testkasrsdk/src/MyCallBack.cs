@@ -4,12 +4,27 @@ using kasrsdk;
 namespace test_kasrsdk
 {
     /// <summary>
-    /// Receives events from an ASR instance; only onStart signals the main thread, everything else
-    /// is printed.
+    /// Receives events from an ASR instance; onStart and onStop keep their result and signal the
+    /// main thread, everything else is printed.
     /// </summary>
     class MyCallBack : KAsrCallBack
     {
         public static readonly object _locker = new object();
+        public int? startResult;
+        public int? stopResult;
+
+        /// <summary>
+        /// Blocks until a callback has set the value; one that came before the wait is not lost.
+        /// </summary>
+        public int waitFor(Func<int?> value)
+        {
+            lock (_locker)
+            {
+                while (value() == null)
+                    System.Threading.Monitor.Wait(_locker);
+                return value().Value;
+            }
+        }
 
         public void onWarning(ASR_SDK_WARNING warningType, string content)
         {
@@ -29,15 +44,12 @@ namespace test_kasrsdk
         public void onStart(int result, string sessionId)
         {
             Console.WriteLine("onStart " + result.ToString());
-            // A failed start never pulses, so the waiting main thread stays blocked.
-            if (result == 0)
+            lock (_locker)
             {
-                lock (_locker)
-                {
-                    // Wakes the thread waiting in Program.Main so audio feeding begins only after
-                    // a successful start.
-                    System.Threading.Monitor.Pulse(_locker);
-                }
+                // Wakes the thread waiting in Program.Main, which feeds audio only after a
+                // successful start.
+                startResult = result;
+                System.Threading.Monitor.Pulse(_locker);
             }
         }
 
@@ -49,6 +61,11 @@ namespace test_kasrsdk
         public void onStop(int result)
         {
             Console.WriteLine("onStop " + result.ToString());
+            lock (_locker)
+            {
+                stopResult = result;
+                System.Threading.Monitor.Pulse(_locker);
+            }
         }
     }
 }

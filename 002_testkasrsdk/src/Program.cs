@@ -10,7 +10,7 @@ namespace test_kasrsdk
         {
             if (args.Length < 3)
             {
-                Console.WriteLine("test_kasrsdk pcmpath appid appsecret");
+                Console.WriteLine("test_kasrsdk pcmpath appid appsecret [serveraddr]");
                 return;
             }
 
@@ -35,16 +35,17 @@ namespace test_kasrsdk
             ret = asr.init(cb);
 
             KAsrAuthParam authParam;
-            authParam.serverAddr = "ws://203.0.113.10:7961";
+            authParam.serverAddr = args.Length > 3 ? args[3] : "ws://203.0.113.10:7961";
             authParam.token = token.getToken();
 
             ret = asr.start(authParam);
             Console.WriteLine("start " + ret.ToString());
 
-            // If onStart fires before this Wait, the pulse is lost and this blocks indefinitely.
-            lock (MyCallBack._locker)
+            // A start that returned an error calls no onStart; a failed one ends the run.
+            if (ret != 0 || cb.waitFor(() => cb.startResult) != 0)
             {
-                System.Threading.Monitor.Wait(MyCallBack._locker);
+                KAsrClient.release();
+                return;
             }
 
             BinaryReader stream = new BinaryReader(File.Open(args[0], FileMode.Open));
@@ -68,9 +69,9 @@ namespace test_kasrsdk
             }
             while (data.Length == block);
 
-            asr.stop();
-            // Brief pause before destroying the instance, so stop has a moment to run.
-            System.Threading.Thread.Sleep(10);
+            // Destroying is only allowed once the session has stopped.
+            if (asr.stop() == 0)
+                cb.waitFor(() => cb.stopResult);
             KAsrClient.destoryAsrInstance(asr);
 
             KAsrClient.release();
