@@ -146,8 +146,8 @@ namespace kasrsdk
             }
         }
         /// <summary>
-        /// Sends the start request with the stored token as soon as the socket opens; the session
-        /// id arrives later in START_SESSION_RES.
+        /// Sends the start request with the stored token once Connect has opened the socket; the
+        /// session id arrives later in START_SESSION_RES.
         /// </summary>
         private void OnOpen(object sender, EventArgs e)
         {
@@ -195,8 +195,8 @@ namespace kasrsdk
                     m_ws.OnClose += OnClose;
                     m_ws.OnMessage += OnMessage;
                     m_ws.OnError += OnError;
-                    // Set before Connect so that open, close and error events raised during
-                    // connecting see CONNECTING.
+                    // Set before Connect so that close and error events raised during connecting,
+                    // and OnOpen after it, see CONNECTING.
                     m_emAsrState = ASR_CLIENT_STATE.ASR_CLIENT_CONNECTING;
                     m_token = param.token;
                     m_ws.Connect();
