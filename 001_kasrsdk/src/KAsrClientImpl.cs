@@ -165,8 +165,8 @@ namespace kasrsdk
             return 0;
         }
         /// <summary>
-        /// Only INIT and CLOSED release at once. STOPED and EXCEPTION move to DESTORYING, and
-        /// onRelease then fires from OnClose. Every other state returns -5.
+        /// Only INIT and CLOSED release at once. STOPED and EXCEPTION move to DESTORYING and close
+        /// the socket, and onRelease then fires from OnClose. Every other state returns -5.
         /// </summary>
         public int destory()
         {
@@ -177,7 +177,10 @@ namespace kasrsdk
                 return 0;
             }
             if (ASR_CLIENT_STATE.ASR_CLIENT_SESSION_STOPED == m_emAsrState || ASR_CLIENT_STATE.ASR_CLIENT_EXCEPTION == m_emAsrState)
+            {
                 m_emAsrState = ASR_CLIENT_STATE.ASR_CLIENT_DESTORYING;
+                m_ws.Close();
+            }
             else
                 return ASR_ERROR_STATE;
             return 0;

@@ -151,11 +151,13 @@ namespace kasrsdk.Tests
         {
             using var server = new ScriptedServer();
             var rec = new Recorder();
-            InSession(server, rec);
+            KAsrClient client = InSession(server, rec);
             server.Last.Send("""{"service_type":"TTS","msg_type":"RECOGNITION_TEXT"}""");
             Assert.StartsWith("onWarning ", rec.Next());
             server.Last.Send("""{"service_type":"ASR","msg_type":"EXCEPTION_NTF","msg_code":3,"msg_desc":"engine down"}""");
             Assert.Equal("onError engine down", rec.Next());
+            Assert.Equal(0, KAsrClient.destoryAsrInstance(client));
+            Assert.Equal("onRelease 0", rec.Next());
 
             var dropped = new Recorder();
             InSession(server, dropped);
