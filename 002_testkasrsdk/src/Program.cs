@@ -68,6 +68,7 @@ namespace test_kasrsdk
                 System.Threading.Thread.Sleep(40);
             }
             while (data.Length == block);
+            stream.Close();
 
             // Destroying is only allowed once the session has stopped.
             if (asr.stop() == 0)
