@@ -48,7 +48,7 @@ namespace test_kasrsdk
                 return;
             }
 
-            BinaryReader stream = new BinaryReader(File.Open(args[0], FileMode.Open));
+            BinaryReader stream = new BinaryReader(File.OpenRead(args[0]));
 
             // At 16 kHz, 16-bit mono, 1280 bytes is 640 samples, i.e. 40 ms of audio, matching the
             // 40 ms sleep to stream in real time.

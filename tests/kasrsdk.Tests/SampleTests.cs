@@ -48,6 +48,7 @@ namespace kasrsdk.Tests
             {
                 string pcm = Path.GetTempFileName();
                 File.WriteAllBytes(pcm, TwoBursts());
+                using FileStream reading = File.OpenRead(pcm);   // a file another program reads too
                 string output = RunMain("onRelease", pcm, "app1", "secret1", "ws://127.0.0.1:" + port);
                 Assert.Contains("onStart 0", output);
                 Assert.Equal(2, output.Split('\n').Count(line => line.StartsWith("1 segment ")));
