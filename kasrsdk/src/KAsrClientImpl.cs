@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 
-using KAsrCsharpWebSocket = WebSocketSharp.WebSocket;
 using WebSocketSharp;
 using Utf8Json;
 
@@ -33,7 +32,7 @@ namespace kasrsdk
         private string m_sessionId;
         private string m_token;
         private KAsrCallBack m_callback;
-        private KAsrCsharpWebSocket m_ws;
+        private WebSocket m_ws;
 
         const int ASR_ERROR_NONE = 0;
         const int ASR_ERROR_ARGS = -1;
@@ -194,7 +193,7 @@ namespace kasrsdk
             {
                 try
                 {
-                    m_ws = new KAsrCsharpWebSocket(param.serverAddr);
+                    m_ws = new WebSocket(param.serverAddr);
                     m_ws.OnClose += OnClose;
                     m_ws.OnMessage += OnMessage;
                     m_ws.OnError += OnError;

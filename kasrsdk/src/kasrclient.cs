@@ -1,10 +1,6 @@
 using System;
 using System.IO;
-
-using KAsrCsharpWebSocket = WebSocketSharp.WebSocket;
-using WebSocketSharp;
 using System.Text;
-using Utf8Json;
 
 namespace kasrsdk
 {
