@@ -1,5 +1,7 @@
 using System;
-using System.Text;using System.Security.Cryptography;using System.Net;
+using System.Text;
+using System.Security.Cryptography;
+
 namespace test_kasrsdk
 {
     class Token
@@ -29,11 +31,10 @@ namespace test_kasrsdk
             // Nonce falls in 0..99999998; the modulo folds the 32-bit random value into that
             // range.
             string nonce = (BitConverter.ToUInt32(randomBytes, 0) % (uint)MAX_RANDOM_NUMBER).ToString();
-            DateTime dateTime = DateTime.Now;
-            dateTime = dateTime.ToUniversalTime();
+            DateTime dateTime = DateTime.Now.ToUniversalTime();
             // Ticks are 100 ns, so dividing by 10,000,000 gives seconds; e.g. 1,700,000,000 now
             // plus 7200 gives 1,700,007,200.
-            long timestamp = (dateTime.Ticks - DateTime.Parse("1970-01-01").Ticks) / 10000000 + (long)expire;
+            long timestamp = (dateTime.Ticks - DateTime.Parse("1970-01-01").Ticks) / 10000000 + expire;
             // The signed string concatenates fields without separators, and an empty userId adds
             // nothing.
             string sign_Origin = m_appId + userId + nonce + timestamp.ToString();
