@@ -64,7 +64,7 @@ namespace kasrsdk
                 m_emAsrState = ASR_CLIENT_STATE.ASR_CLIENT_CLOSED;
             }
             if (m_emAsrState == ASR_CLIENT_STATE.ASR_CLIENT_DESTORYING)
-                m_callback.onRelease(0);
+                m_callback.onRelease(ASR_ERROR_NONE);
             else
             {
                 // A close during connecting ends the pending start with a network error.
@@ -161,7 +161,7 @@ namespace kasrsdk
         {
             log("init");
             m_callback = callback;
-            return 0;
+            return ASR_ERROR_NONE;
         }
         /// <summary>
         /// Only INIT and CLOSED release at once. STOPED and EXCEPTION move to DESTORYING and close
@@ -172,8 +172,8 @@ namespace kasrsdk
             log("destory");
             if (ASR_CLIENT_STATE.ASR_CLIENT_INIT == m_emAsrState || ASR_CLIENT_STATE.ASR_CLIENT_CLOSED == m_emAsrState)
             {
-                m_callback.onRelease(0);
-                return 0;
+                m_callback.onRelease(ASR_ERROR_NONE);
+                return ASR_ERROR_NONE;
             }
             if (ASR_CLIENT_STATE.ASR_CLIENT_SESSION_STOPED == m_emAsrState || ASR_CLIENT_STATE.ASR_CLIENT_EXCEPTION == m_emAsrState)
             {
@@ -182,7 +182,7 @@ namespace kasrsdk
             }
             else
                 return ASR_ERROR_STATE;
-            return 0;
+            return ASR_ERROR_NONE;
         }
         override public int start(KAsrAuthParam param)
         {
